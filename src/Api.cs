@@ -62,9 +62,9 @@ public sealed class Api
 {
     /// <summary>
     /// The base address adds a trailing slash, so relative paths such as account/login land under
-    /// /api instead of replacing its last segment.
+    /// /api instead of replacing its last segment. LAUNCHER_SERVER replaces the default address.
     /// </summary>
-    public const string Server = "https://landazo.example/api";
+    public static string Server => Environment.GetEnvironmentVariable("LAUNCHER_SERVER") ?? "https://landazo.example/api";
 
     /// <summary>
     /// A request that runs past this timeout raises TaskCanceledException, which SendAsync reports

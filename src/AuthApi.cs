@@ -10,3 +10,4 @@ internal sealed record EmailBody(string Email);
 internal sealed record CodeBody(string Code);
 internal sealed record ResetBody(string Email, string Code, string Password);
 internal sealed record EmptyBody();
+internal sealed record LoginBody(string Email, string Password);

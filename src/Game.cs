@@ -19,7 +19,8 @@ public sealed class Game
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     private static string Folder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DrasaVio", "game");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+        "DrasaVio", "game");
 
     private static string ManifestPath => Path.Combine(Folder, "manifest.json");
 

@@ -11,7 +11,8 @@ public static class Session
     internal sealed record Stored(string? Token, AccountInfo? Account);
 
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DrasaVio", "session.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+        "DrasaVio", "session.json");
 
     public static string? Token { get; private set; }
     public static AccountInfo? Account { get; private set; }
